@@ -37,28 +37,6 @@ namespace ALNOTIX
         }
 
         /// <summary>
-        /// All views share one environment on BrowserDataDirectory. They are started one after
-        /// another. The initialized flag is set only after all five have a core, and the layout,
-        /// selection and posting steps below depend on it.
-        /// </summary>
-        async Task InitAsync()
-        {
-            environment = await CoreWebView2Environment.CreateAsync(null, EggConfig.BrowserDataDirectory);
-            await EnsureViewAsync(gemini);
-            await EnsureViewAsync(gpt);
-            await EnsureViewAsync(grok);
-            await EnsureViewAsync(deepSeek);
-            await EnsureViewAsync(generic);
-            initialized = true;
-
-            LayoutViews();
-            SelectGemini();
-            PostFavorites();
-            PostSites();
-            DetectAllInBackground();
-        }
-
-        /// <summary>
         /// Callers that ask for a view while it is still starting get the same task back. This
         /// prevents EnsureCoreWebView2Async from being called twice on one view. Once the core
         /// exists, the first check short-circuits.
@@ -70,16 +48,9 @@ namespace ALNOTIX
             if (view.CoreWebView2 != null) return Task.FromResult(0);
             Task running;
             if (initTasks.TryGetValue(view, out running)) return running;
-            Task task = EnsureViewAsync(view);
+            Task task = InitializeAsync(view);
             initTasks[view] = task;
             return task;
-        }
-
-        async Task EnsureViewAsync(WebView2 view)
-        {
-            if (view.CoreWebView2 != null) return;
-            await view.EnsureCoreWebView2Async(environment);
-            ConfigureBrowser(view.CoreWebView2);
         }
 
         /// <summary>
@@ -93,126 +64,6 @@ namespace ALNOTIX
             if (grok.CoreWebView2 != null) return grok.CoreWebView2;
             if (deepSeek.CoreWebView2 != null) return deepSeek.CoreWebView2;
             return generic.CoreWebView2;
-        }
-
-        /// <summary>
-        /// Polls every 400 ms until some page exposes window.__tlrSiteStatus, applies it once, then
-        /// stops. Polling also ends when the form is disposed, when the initialized flag is false,
-        /// or when script execution throws.
-        /// </summary>
-        async void DetectAllInBackground()
-        {
-            for (;;)
-            {
-                if (!initialized || IsDisposed) return;
-                CoreWebView2 core = GetDetectionCore();
-                if (core != null)
-                {
-                    string json = null;
-                    try
-                    {
-                        // ExecuteScriptAsync returns the JSON encoding of the script result. The
-                        // stringify inside the script therefore arrives as a quoted JSON string,
-                        // and a missing global arrives as the text "null".
-                        json = await core.ExecuteScriptAsync("(function(){return window.__tlrSiteStatus?JSON.stringify(window.__tlrSiteStatus):null})()");
-                    }
-                    catch { return; }
-                    // A "null" result means the page has not published a status yet, so the loop
-                    // keeps polling.
-                    if (!string.IsNullOrEmpty(json) && json != "null")
-                    {
-                        try
-                        {
-                            long now = UnixMs();
-                            SiteBlocklist.State state = SiteBlocklist.Parse(json, now);
-                            if (state != null)
-                            {
-                                // The previous release key has to be read before it is overwritten
-                                // on the next line.
-                                bool releaseChanged = state.ReleaseChanged(lastBlocklistReleaseKey);
-                                lastBlocklistReleaseKey = state.ReleaseKey;
-                                Log("3721 detect: gemini=" + gemini.Visible
-                                    + " g.host=" + gemini.Source
-                                    + " total=" + state.TotalBlocked + " brands=" + state.Brands
-                                    + " hasURL=" + state.UrlRules
-                                    + " hasHTML=" + state.HtmlRules
-                                    + " hasBrand=" + state.BrandRules
-                                    + " ver=" + state.Version);
-                                bool visibilityChanged = false;
-                                bool selectFirstSite = false;
-                                bool unblocked = false;
-                                BeginUpdate();
-                                try
-                                {
-                                    for (int i = 0; i < EggConfig.AiIds.Length; i++)
-                                    {
-                                        string id = EggConfig.AiIds[i];
-                                        if (!detected.ContainsKey(id)) continue;
-                                        // A site missing from detectedBlocked counts as not
-                                        // blocked before. Its first result can never count as an
-                                        // unblock.
-                                        bool wasBlocked = detectedBlocked.ContainsKey(id) && detectedBlocked[id];
-                                        bool isBlocked = state.IsBlocked(id);
-                                        detectedBlocked[id] = isBlocked;
-                                        if (wasBlocked && !isBlocked) unblocked = true;
-
-                                        // A site is visible only when it is detected and not
-                                        // blocked. When visibility is unchanged, all the side
-                                        // effects below are skipped.
-                                        bool show = detected[id] && !isBlocked;
-                                        if (visible[id] == show) continue;
-                                        visible[id] = show;
-                                        visibilityChanged = true;
-                                        if (!show)
-                                        {
-                                            // Hiding the currently active site forces a
-                                            // reselection after layout.
-                                            if (activeView == id) selectFirstSite = true;
-                                            continue;
-                                        }
-                                        if (IsSiteInactivated(id))
-                                        {
-                                            dismissedSite[id] = now;
-                                            SetDismissed();
-                                        }
-                                    }
-
-                                    // If any site goes from blocked to unblocked, every dismissal
-                                    // and inactivation is cleared and the state is saved at once.
-                                    if (unblocked)
-                                    {
-                                        dismissedSite.Clear();
-                                        inactivatedSites.Clear();
-                                        dirty = true;
-                                        SaveState();
-                                    }
-
-                                    if (visibilityChanged) LayoutViews();
-                                    if (selectFirstSite) SelectFirstVisibleSite();
-                                }
-                                finally
-                                {
-                                    // EndUpdate sits in finally so an exception above cannot leave
-                                    // updates suspended.
-                                    EndUpdate();
-                                }
-                            }
-                        }
-                        catch (Exception ex)
-                        {
-                            Log("3721: state parse failed: " + ex.Message);
-                        }
-                        // Once any status has been read, polling ends here, even if parsing failed
-                        // and was only logged.
-                        return;
-                    }
-                }
-                else
-                {
-                    Log("3721 detect: no core available");
-                }
-                try { await Task.Delay(400); } catch { return; }
-            }
         }
 
         void OpenPopup(string url)
@@ -293,7 +144,7 @@ namespace ALNOTIX
             const int WmHotkey = 0x0312;
             if (m.Msg == WmHotkey && m.WParam.ToInt32() == ReplayHotkeyId)
             {
-                if (!allstarPlaying) PlayAnimation(true);
+                if (!allstarPlaying) PlayAllstarAnimation(true);
             }
             else base.WndProc(ref m);
         }
@@ -336,7 +187,7 @@ namespace ALNOTIX
 
             if (EggConfig.DebugEnabled && keyData == (Keys.Control | Keys.Shift | Keys.R))
             {
-                PlayAnimation(true);
+                PlayAllstarAnimation(true);
                 return true;
             }
 
@@ -406,14 +257,14 @@ namespace ALNOTIX
             {
                 Log("egg-open");
                 if (toastShouldShow) StopUnlockToast(true);
-                PlayAnimation(false);
+                PlayAllstarAnimation(false);
             }
             else if (message == "egg-replay")
             {
                 if (EggConfig.DebugEnabled || (eggState != null && eggState.IsUnlocked()))
                 {
                     Log("egg-replay");
-                    PlayAnimation(true);
+                    PlayAllstarAnimation(true);
                 }
             }
             else if (message == "egg-toast-dismiss")
@@ -446,7 +297,7 @@ namespace ALNOTIX
                 if (siteId == "tlr")
                 {
                     RecordUsage("tlr");
-                    SelectSite(EggConfig.TlrUrl);
+                    OpenSite(EggConfig.BellevioUrl);
                 }
                 else
                 {
@@ -457,7 +308,7 @@ namespace ALNOTIX
                         // Selecting a blocked site is ignored, and no usage is recorded.
                         if (IsSiteBlocked(key)) return;
                         RecordUsage(siteId);
-                        SelectSite(siteUrl);
+                        OpenSite(siteUrl);
                     }
                 }
             }
@@ -515,12 +366,12 @@ namespace ALNOTIX
                 // Clearing logins and resetting the app are ignored when the request comes from a
                 // custom site view. Only built-in views can trigger them.
                 if (ownerKey.StartsWith("custom:", StringComparison.Ordinal)) return;
-                ClearLoginData();
+                ClearLoginDataMenu_Click(this, EventArgs.Empty);
             }
             else if (message == "app-reset")
             {
                 if (ownerKey.StartsWith("custom:", StringComparison.Ordinal)) return;
-                ResetAll();
+                ResetMenu_Click(this, EventArgs.Empty);
             }
         }
 
@@ -624,90 +475,6 @@ namespace ALNOTIX
         async void ClearLoginData()
         {
             await ClearLoginDataAsync();
-        }
-
-        /// <summary>
-        /// The steps run in order: close popups, clear the built-in views, delete the favorites
-        /// file and both data directories, clear the custom views, delete the LZSM folder, then
-        /// close the form. Clearing errors are swallowed so the reset always reaches the deletions
-        /// and Close.
-        /// </summary>
-        async void ResetAll()
-        {
-            foreach (PopupForm popup in new List<PopupForm>(popups)) popup.CloseForClear();
-
-            WebView2[] views = new WebView2[] { gemini, gpt, grok, deepSeek, generic };
-            for (int i = 0; i < views.Length; i++)
-            {
-                WebView2 view = views[i];
-                if (view.CoreWebView2 != null)
-                {
-                    try
-                    {
-                        CoreWebView2Profile profile = view.CoreWebView2.Profile;
-                        DescribeFallbackRisk(view, "preClear.profileId");
-                        try
-                        {
-                            await profile.ClearBrowsingDataAsync(
-                                CoreWebView2BrowsingDataKinds.AllDomStorage | CoreWebView2BrowsingDataKinds.Cookies);
-                        }
-                        catch
-                        {
-                            await view.CoreWebView2.ExecuteScriptAsync(
-                                "localStorage.clear();" +
-                                "sessionStorage.clear();" +
-                                "document.cookie.split(';').forEach(function(c){document.cookie=c.trim().split('=')[0]+'=;max-age=0;path=/';});" +
-                                "if(indexedDB&&indexedDB.databases){indexedDB.databases().then(function(dbs){dbs.forEach(function(d){indexedDB.deleteDatabase(d.name)})}).catch(function(){})}else if(window.indexedDB){try{indexedDB.deleteDatabase('$_')}catch(e){}}" +
-                                "if(caches){caches.keys().then(function(ks){ks.forEach(function(k){caches.delete(k)})});caches.delete('google-material-icons-cache')}");
-                        }
-                    }
-                    catch
-                    {
-                    }
-                }
-            }
-
-            TryDeleteFile(favoritesPath);
-            TryDeleteDirectory(EggConfig.AppDataDirectory);
-            TryDeleteDirectory(EggConfig.BrowserDataDirectory);
-
-            foreach (var entry in customViews)
-            {
-                WebView2 view = entry.Value;
-                if (view.CoreWebView2 != null)
-                {
-                    try
-                    {
-                        CoreWebView2Profile profile = view.CoreWebView2.Profile;
-                        DescribeFallbackRisk(view, "preClear.custom:" + entry.Key);
-                        try
-                        {
-                            await profile.ClearBrowsingDataAsync(
-                                CoreWebView2BrowsingDataKinds.AllDomStorage | CoreWebView2BrowsingDataKinds.Cookies);
-                        }
-                        catch
-                        {
-                            await view.CoreWebView2.ExecuteScriptAsync(
-                                "localStorage.clear();" +
-                                "sessionStorage.clear();" +
-                                "document.cookie.split(';').forEach(function(c){document.cookie=c.trim().split('=')[0]+'=;max-age=0;path=/';});" +
-                                "if(indexedDB&&indexedDB.databases){indexedDB.databases().then(function(dbs){dbs.forEach(function(d){indexedDB.deleteDatabase(d.name)})}).catch(function(){})}else if(window.indexedDB){try{indexedDB.deleteDatabase('$_')}catch(e){}}" +
-                                "if(caches){caches.keys().then(function(ks){ks.forEach(function(k){caches.delete(k)})});caches.delete('google-material-icons-cache')}");
-                        }
-                    }
-                    catch
-                    {
-                    }
-                }
-            }
-
-            // The target path is <parent of BrowserDataDirectory>\LZSM_Public\LZSM. Only the inner
-            // LZSM folder is removed.
-            string lzPublicR = Path.Combine(Path.GetDirectoryName(EggConfig.BrowserDataDirectory), "LZSM_Public");
-            TryDeleteDirectory(Path.Combine(lzPublicR, "LZSM"));
-
-            Log("full-reset complete");
-            Close();
         }
 
         static void TryDeleteFile(string path)
@@ -1242,7 +1009,7 @@ namespace ALNOTIX
 
         /// <summary>
         /// Picks the first unblocked id in AiIds order. The four sites with their own views are
-        /// activated directly, and other built-ins load through SelectSite. If all are blocked, the
+        /// activated directly, and other built-ins load through OpenSite. If all are blocked, the
         /// first custom site is selected. Failing that, or with no store, it falls back to
         /// "gemini".
         /// </summary>
@@ -1260,7 +1027,7 @@ namespace ALNOTIX
                         LayoutViews();
                         return;
                     }
-                    SelectSite(EggConfig.AiUrls[id]);
+                    OpenSite(EggConfig.AiUrls[id]);
                     return;
                 }
 

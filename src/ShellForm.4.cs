@@ -72,6 +72,7 @@ internal sealed partial class ShellForm : Form
 
             eggState = new EggState(EggConfig.StateFilePath);
             eggState.Persist = !EggConfig.DebugEnabled;
+            eggState.OnUnlock(OnEggUnlocked);
             eggState.Load();
             debugWatched = EggConfig.DebugState == "C";
             loginDetector = new EggLoginDetector(eggState);
@@ -95,7 +96,7 @@ internal sealed partial class ShellForm : Form
             if (EggConfig.DebugEnabled && EggConfig.TimingEnabled)
             {
                 Log("timing tour start");
-                await RunTimingTourAsync();
+                await RunSiteTimingAsync();
                 Log("timing tour complete");
                 Close();
                 return;
@@ -205,19 +206,19 @@ internal sealed partial class ShellForm : Form
     {
         string navUrl = generic.Source == null ? "" : generic.Source.ToString();
         genericNavOk = e.IsSuccess;
-        // This holds only when the last generic navigation succeeded on the TlrUrl host. Any
+        // This holds only when the last generic navigation succeeded on the BellevioUrl host. Any
         // failure, or any other host, clears it.
-        tlrPreloaded = e.IsSuccess &&
+        bellevioPreloaded = e.IsSuccess &&
             string.Equals(EggConfig.HostOf(navUrl),
-                EggConfig.HostOf(EggConfig.TlrUrl),
+                EggConfig.HostOf(EggConfig.BellevioUrl),
                 StringComparison.OrdinalIgnoreCase);
         // enterPending is read before the tlr branch, so both paths see the same value. On a
         // failed tlr open, the early return hides the overlay instead of calling
-        // CloseAllstarAfterReveal.
+        // HideAllstarAfter3s.
         bool blackHoleEnter = enterPending;
-        if (pendingTlrOpen)
+        if (pendingBellevioOpen)
         {
-            pendingTlrOpen = false;
+            pendingBellevioOpen = false;
             if (!e.IsSuccess)
             {
                 EggLog.WriteUrl("tlr open failed:", navUrl);
@@ -238,7 +239,7 @@ internal sealed partial class ShellForm : Form
             enterPending = false;
             enterTimer.Stop();
             ShowGenericBehindOverlay();
-            CloseAllstarAfterReveal();
+            HideAllstarAfter3s();
         }
     }
 
@@ -247,32 +248,32 @@ internal sealed partial class ShellForm : Form
     {
         EggLog.WriteUrl("gemini navigation completed:",
             gemini.Source == null ? "" : gemini.Source.ToString());
-        await InjectFloatingSwitcherAsync(gemini, true);
+        await InjectSwitcherAsync(gemini, true);
     }
 
     private async void OnChatGptContentCompleted(object sender,
         CoreWebView2NavigationCompletedEventArgs e)
     {
         await InjectChatGptSidebarAsync();
-        await InjectFloatingSwitcherAsync(gpt, true);
+        await InjectSwitcherAsync(gpt, true);
     }
 
     private async void OnGrokContentCompleted(object sender,
         CoreWebView2NavigationCompletedEventArgs e)
     {
-        await InjectFloatingSwitcherAsync(grok, true);
+        await InjectSwitcherAsync(grok, true);
     }
 
     private async void OnDeepSeekContentCompleted(object sender,
         CoreWebView2NavigationCompletedEventArgs e)
     {
-        await InjectFloatingSwitcherAsync(deepSeek, true);
+        await InjectSwitcherAsync(deepSeek, true);
     }
 
     private async void OnGenericContentCompleted(object sender,
         CoreWebView2NavigationCompletedEventArgs e)
     {
-        await InjectFloatingSwitcherAsync(generic, true);
+        await InjectSwitcherAsync(generic, true);
     }
 
     private void OnSourceChanged(object sender, CoreWebView2SourceChangedEventArgs e)

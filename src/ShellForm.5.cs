@@ -26,13 +26,14 @@ namespace ALNOTIX
                     // source without touching it.
                     if (ReferenceEquals(view, GetView(activeView))) UpdateSiteHeader();
                 };
-                view.CoreWebView2.NavigationStarting += OnNavigationStarting;
-                view.CoreWebView2.NavigationCompleted += OnNavigationCompleted;
-                if (view == gemini) { view.CoreWebView2.NavigationCompleted += Gemini_NavigationCompleted; view.CoreWebView2.Navigate(GeminiUrl); }
-                else if (view == gpt) { view.CoreWebView2.NavigationCompleted += ChatGpt_NavigationCompleted; view.CoreWebView2.Navigate(ChatGptUrl); }
-                else if (view == grok) { view.CoreWebView2.NavigationCompleted += Grok_NavigationCompleted; view.CoreWebView2.Navigate(GrokUrl); }
-                else if (view == deepSeek) { view.CoreWebView2.NavigationCompleted += DeepSeek_NavigationCompleted; view.CoreWebView2.Navigate(DeepSeekUrl); }
-                else if (view == generic) { view.CoreWebView2.NavigationCompleted += Generic_NavigationCompleted; view.CoreWebView2.NavigationCompleted += OnNavigationCompleted; if (!string.IsNullOrEmpty(currentSiteUrl)) view.CoreWebView2.Navigate(currentSiteUrl); }
+                view.NavigationStarting += OnNavigationStarting;
+                view.NavigationCompleted += OnNavigationCompleted;
+                view.NavigationCompleted += OnGptNavigationCompleted;
+                if (view == gemini) { view.CoreWebView2.NavigationCompleted += OnGeminiNavigationCompleted; view.CoreWebView2.Navigate(GeminiUrl); }
+                else if (view == gpt) { view.CoreWebView2.NavigationCompleted += OnChatGptContentCompleted; view.CoreWebView2.Navigate(ChatGptUrl); }
+                else if (view == grok) { view.CoreWebView2.NavigationCompleted += OnGrokContentCompleted; view.CoreWebView2.Navigate(GrokUrl); }
+                else if (view == deepSeek) { view.CoreWebView2.NavigationCompleted += OnDeepSeekContentCompleted; view.CoreWebView2.Navigate(DeepSeekUrl); }
+                else if (view == generic) { view.CoreWebView2.NavigationCompleted += OnGenericNavigationCompleted; view.CoreWebView2.NavigationCompleted += OnGenericContentCompleted; if (!string.IsNullOrEmpty(currentSiteUrl)) view.CoreWebView2.Navigate(currentSiteUrl); }
                 view.CoreWebView2.NavigationCompleted += DiagnosticsService.TagNavigationCompleted(DiagnosticsService.ViewId(view));
                 PostActiveState();
             }
@@ -154,26 +155,6 @@ namespace ALNOTIX
             finally { destructivePromptOpen = false; }
         }
 
-        private async Task ClearLoginDataAsync()
-        {
-            CoreWebView2? core = null;
-            foreach (var view in AllViews())
-            {
-                if (view.CoreWebView2 is not null) { core = view.CoreWebView2; break; }
-            }
-            // All views are created from the same environment, so the first initialized view's
-            // profile is used to clear data for every site. If no view has initialized yet,
-            // nothing is cleared.
-            if (core is not null)
-                await core.Profile.ClearBrowsingDataAsync(
-                    CoreWebView2BrowsingDataKinds.Cookies |
-                    CoreWebView2BrowsingDataKinds.CacheStorage |
-                    CoreWebView2BrowsingDataKinds.DiskCache |
-                    CoreWebView2BrowsingDataKinds.IndexedDb |
-                    CoreWebView2BrowsingDataKinds.LocalStorage |
-                    CoreWebView2BrowsingDataKinds.ServiceWorkers);
-        }
-
         private async void ActivateCustomViewAsync(string id)
         {
             if (siteStore is null || string.IsNullOrEmpty(id)) return;
@@ -189,8 +170,8 @@ namespace ALNOTIX
             catch (Exception ex) { Log("custom view init failed: " + ex.Message); return; }
             LayoutViews(); PostActiveState();
             view.Focus();
-            _ = ClearFocusAsync(view);
-            await InjectFloatingSwitcherAsync(view, force: true);
+            ClearFocusAsync(view);
+            await InjectSwitcherAsync(view, true);
         }
 
         private async Task EnsureCustomViewAsync(string id, CustomSiteData site, WebView2 view)
@@ -222,8 +203,8 @@ namespace ALNOTIX
                 }
                 // The favicon is fetched only after a successful load, but the switcher is
                 // injected after every completion.
-                if (e.IsSuccess) await UpdateFaviconAsync(id, view);
-                await InjectFloatingSwitcherAsync(view, force: true);
+                if (e.IsSuccess) await CacheFaviconAsync(id, view);
+                await InjectSwitcherAsync(view, true);
             };
             view.CoreWebView2.Navigate(site.Url);
         }

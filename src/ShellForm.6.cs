@@ -186,7 +186,7 @@ namespace ALNOTIX
                 PostActiveState();
                 generic.Focus();
                 ClearFocusAsync(generic);
-                await InjectFloatingSwitcherAsync(generic, true);
+                await InjectSwitcherAsync(generic, true);
             }
             catch (Exception ex)
             {
@@ -236,12 +236,12 @@ namespace ALNOTIX
 
             if (activeView == "site")
             {
-                await InjectFloatingSwitcherAsync(generic, true);
+                await InjectSwitcherAsync(generic, true);
                 return;
             }
 
             WebView2 view = GetView(activeView);
-            await InjectFloatingSwitcherAsync(view, true);
+            await InjectSwitcherAsync(view, true);
             if (activeView == "chatgpt")
             {
                 await InjectChatGptSidebarAsync();
@@ -268,7 +268,7 @@ namespace ALNOTIX
             {
                 foreach (WebView2 view in AllViews())
                 {
-                    await InjectFloatingSwitcherAsync(view, false);
+                    await InjectSwitcherAsync(view, false);
                 }
 
                 if (activeView == "chatgpt")
@@ -342,13 +342,13 @@ namespace ALNOTIX
                 string source = generic.Source == null ? "" : generic.Source.ToString();
                 // Only the hosts are compared, so any page already on the TLR host counts as
                 // preloaded and is not reloaded.
-                if (string.Equals(EggConfig.HostOf(source), EggConfig.HostOf(EggConfig.TlrUrl), StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(EggConfig.HostOf(source), EggConfig.HostOf(EggConfig.BellevioUrl), StringComparison.OrdinalIgnoreCase))
                 {
-                    tlrPreloaded = true;
+                    bellevioPreloaded = true;
                     return;
                 }
 
-                generic.CoreWebView2.Navigate(EggConfig.TlrUrl);
+                generic.CoreWebView2.Navigate(EggConfig.BellevioUrl);
             }
             catch (Exception ex)
             {

@@ -34,7 +34,7 @@ namespace ALNOTIX
                 OpenTlrSite();
                 return;
             }
-            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "assets", "tlr-allstar-embed.html");
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "assets", EggConfig.AnimationFileName);
             if (!File.Exists(path))
             {
                 Log("allstar file missing: " + path);
@@ -57,7 +57,7 @@ namespace ALNOTIX
                 Log("allstar init failed: " + ex.Message);
                 // The playing flag is already set, so the overlay must be closed here or every
                 // later call would stop at the guard above.
-                CloseAllstarOverlay();
+                HideAllstar();
                 OpenTlrSite();
                 return;
             }
@@ -72,9 +72,9 @@ namespace ALNOTIX
             allstarTimer.Interval = 3000;
             allstarTimer.Start();
             // Loads the TLR site behind the overlay while the animation plays.
-            PreloadTlrSite();
+            PreloadTlr();
 
-            string url = "https://tlr-egg.local/tlr-allstar-embed.html" + (replay ? "?replay=1" : "");
+            string url = "https://tlr-egg.local/" + EggConfig.AnimationFileName + (replay ? "?replay=1" : "");
             string currentUrl = allstar.Source == null ? "" : allstar.Source.ToString();
             try
             {
@@ -156,7 +156,7 @@ namespace ALNOTIX
                 }
                 string jsVersionAssign = "window.__shellAppVersion=" + JsString("1.0.0") + ";";
                 await view.CoreWebView2.ExecuteScriptAsync(jsVersionAssign);
-                string uiPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tlr-drawer-ui.js");
+                string uiPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bellevio-drawer-ui.js");
                 if (!File.Exists(uiPath))
                 {
                     if (!injectScriptWarned)

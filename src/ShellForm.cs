@@ -207,6 +207,11 @@ namespace ALNOTIX
             migrationHint.Visible = false;
             surface.Controls.Add(migrationHint);
 
+            gemini.Name = "gemini";
+            gpt.Name = "chatgpt";
+            grok.Name = "grok";
+            deepSeek.Name = "deepseek";
+            generic.Name = "site";
             gemini.Visible = true;
             gpt.Visible = false;
             grok.Visible = false;
@@ -256,7 +261,7 @@ namespace ALNOTIX
                 enterTimer.Stop();
                 UnregisterReplayHotkey();
             };
-            Shown += async (object param0, EventArgs param1) => await InitializeAsync();
+            Shown += async (object param0, EventArgs param1) => await InitAsync();
             Shown += (object param0, EventArgs param1) =>
             {
                 if (UpdateService.StartupSyncDone)
@@ -462,23 +467,6 @@ namespace ALNOTIX
             }
             id = best;
             return true;
-        }
-
-        private async Task RunTimingTourAsync()
-        {
-            string[] ids = EggConfig.AiIds;
-            const int windowMs = EggConfig.FirstRunWindowMs;
-            PostRunCommand("startTiming", new Dictionary<string, object> { { "windowMs", windowMs } });
-            await Task.Delay(windowMs + 300);
-            StopShellTimers();
-            HideAllstar();
-            firstRunDrawer = false;
-            PostRunCommand("stopTiming", null);
-            PostRunCommand("endTour", null);
-            SparseHint.CancelAll();
-            string topId;
-            if (TryGetTopUsageEggId(out topId) && EggUiConfig.ShouldShowNetHint(ids, topId, usage) && !usage.ContainsKey(topId))
-                NetHintService.Show(this, GetView, topId);
         }
 
         private bool NeedsDataMigration()

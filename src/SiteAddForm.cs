@@ -145,7 +145,7 @@ namespace ALNOTIX
         private static HashSet<string> BuildKnownKeys(SiteStore store)
         {
             var keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            keys.Add(SiteUrlRules.KeyOf(EggConfig.TlrUrl));
+            keys.Add(SiteUrlRules.KeyOf(EggConfig.BellevioUrl));
             foreach (KeyValuePair<string, string> kv in EggConfig.AiUrls)
             {
                 keys.Add(SiteUrlRules.KeyOf(kv.Value));

@@ -1,0 +1,7 @@
+namespace ALNOTIX
+{
+    internal static class AppInfo
+    {
+        internal const string Name = "ALNOTIX";
+    }
+}
