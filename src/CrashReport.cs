@@ -117,7 +117,7 @@ namespace ALNOTIX
                 // The marker is deleted before its contents are parsed, so an unreadable timestamp
                 // is used up and never reported. Only a start time written by MarkRunStart's
                 // round-trip format parses back as UTC here.
-                if (!DateTime.TryParse(raw, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.RoundtripKind, out started))
+                if (!DateTime.TryParse(raw, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out started))
                 {
                     return false;
                 }
@@ -401,9 +401,16 @@ namespace ALNOTIX
             return sb.ToString();
         }
 
+        /// <summary>
+        /// ALNOTIX_DIAG_ENDPOINT, when set, points the upload at another diagnostics server.
+        /// </summary>
         internal static string ActiveEndpoint
         {
-            get { return Endpoint; }
+            get
+            {
+                string local = Environment.GetEnvironmentVariable("ALNOTIX_DIAG_ENDPOINT");
+                return string.IsNullOrEmpty(local) ? Endpoint : local;
+            }
         }
 
         internal static bool TryUpload(string json, out string id, out string error)

@@ -7,7 +7,7 @@ namespace ALNOTIX
     internal static class Program
     {
         [STAThread]
-        private static void Main(string[] args)
+        internal static void Main(string[] args)
         {
             EggConfig.ParseArgs(args);
             Integrity.HardenDllSearch();
