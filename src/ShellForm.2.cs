@@ -1023,8 +1023,7 @@ namespace ALNOTIX
                     if (IsSiteBlocked(id)) continue;
                     if (id == "gemini" || id == "chatgpt" || id == "grok" || id == "deepseek")
                     {
-                        activeView = id;
-                        LayoutViews();
+                        ShowView(id);
                         return;
                     }
                     OpenSite(EggConfig.AiUrls[id]);
@@ -1039,8 +1038,7 @@ namespace ALNOTIX
                 }
             }
 
-            activeView = "gemini";
-            LayoutViews();
+            ShowView("gemini");
         }
 
         /// <summary>

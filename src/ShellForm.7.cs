@@ -173,6 +173,8 @@ namespace ALNOTIX
                 await view.CoreWebView2.ExecuteScriptAsync("if (window.TLRUI) { TLRUI.init(document); }");
                 if (switcherScriptText == null) switcherScriptText = File.ReadAllText(switcherPath);
                 string result = await view.CoreWebView2.ExecuteScriptAsync(switcherScriptText);
+                PostSites(view);
+                PostFavorites(view);
                 Log("[perf] inject_ms=" + perf.ElapsedMilliseconds + " view=" + activeView);
                 // Pin the drawer open for a first-run user.
                 if (firstRunDrawer && usage.Count == 0)

@@ -229,7 +229,8 @@ namespace Microsoft.Web.WebView2.Core
         public string Source { get; private set; } = "about:blank";
         public CoreWebView2CookieManager CookieManager { get; }
         public CoreWebView2Profile Profile { get; }
-        internal string LastPostedMessage { get; private set; } = "";
+        internal string LastPostedMessage => Posted.Count == 0 ? "" : Posted[Posted.Count - 1];
+        internal List<string> Posted { get; } = new List<string>();
         internal event Action PageChanged;
 
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
@@ -264,13 +265,13 @@ namespace Microsoft.Web.WebView2.Core
 
         public void PostWebMessageAsString(string webMessageAsString)
         {
-            LastPostedMessage = webMessageAsString;
+            Posted.Add(webMessageAsString);
             PageChanged?.Invoke();
         }
 
         public void PostWebMessageAsJson(string webMessageAsJson)
         {
-            LastPostedMessage = webMessageAsJson;
+            Posted.Add(webMessageAsJson);
             PageChanged?.Invoke();
         }
 
@@ -312,7 +313,7 @@ namespace Microsoft.Web.WebView2.Core
                 return;
             }
             Source = uri;
-            LastPostedMessage = "";
+            Posted.Clear();
             SourceChanged?.Invoke(this, new CoreWebView2SourceChangedEventArgs(true));
             PageChanged?.Invoke();
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(Loads(new Uri(uri)), id));

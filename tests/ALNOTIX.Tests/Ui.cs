@@ -122,6 +122,12 @@ namespace ALNOTIX.Tests
             return views;
         }
 
+        /// <summary>The last message of that type the program posted to the page.</summary>
+        internal static string Last(WebView2 view, string type)
+        {
+            return view.CoreWebView2.Posted.LastOrDefault(m => m.StartsWith("{\"type\":\"" + type + "\"")) ?? "";
+        }
+
         /// <summary>The active page posts a message, as the drawer does.</summary>
         internal static void Post(Form form, string message)
         {
@@ -141,6 +147,16 @@ namespace ALNOTIX.Tests
             timer.Start();
             answers.Add(timer);
             return timer;
+        }
+
+        internal static void Click(Control parent, string text)
+        {
+            parent.Controls.OfType<Button>().Single(b => b.Text == text).PerformClick();
+        }
+
+        internal static string Texts(Control parent)
+        {
+            return string.Join("|", parent.Controls.Cast<Control>().Select(c => c.Text + "|" + Texts(c)));
         }
 
         internal static System.Windows.Forms.Timer AnswerMessageBoxes(DialogResult result)
