@@ -26,7 +26,9 @@ namespace Microsoft.Web.WebView2.WinForms
             {
                 if (e.KeyCode != Keys.Enter || CoreWebView2 == null) return;
                 e.SuppressKeyPress = true;
-                CoreWebView2.PostFromPage(input.Text);
+                string message = input.Text;
+                input.Clear();
+                CoreWebView2.PostFromPage(message);
             };
             newWindow.Dock = DockStyle.Bottom;
             newWindow.Text = "window.open(address in the box)";
@@ -44,7 +46,12 @@ namespace Microsoft.Web.WebView2.WinForms
         public Color DefaultBackgroundColor
         {
             get => defaultBackgroundColor;
-            set { defaultBackgroundColor = value; BackColor = value; }
+            set
+            {
+                defaultBackgroundColor = value;
+                BackColor = value;
+                page.ForeColor = value.GetBrightness() < 0.5f ? Color.White : Color.Black;
+            }
         }
 
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
