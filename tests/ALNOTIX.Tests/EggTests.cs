@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
@@ -77,6 +78,41 @@ namespace ALNOTIX.Tests
             });
             string state = File.ReadAllText(EggConfig.StateFilePath);
             Assert.Contains("\"unlocked\":true,\"unlockToastShown\":true", state);
+        }
+
+        [Fact]
+        public void CookieExportLogsNamesAndCloses()
+        {
+            Ui.FreshState();
+            WriteCookies(SignedIn("chatgpt"));
+            Ui.Run(() =>
+            {
+                ShellForm form = Ui.Open("--egg-debug", "--egg-export-cookies", "chatgpt.com");
+                Ui.Until(() => form.IsDisposed);
+            });
+            Assert.Contains("cookie export start: https://chatgpt.com count=2", Ui.Log());
+            Assert.Contains("cookie export: domain=chatgpt.com name=__Secure-next-auth.session-token.1 expires=", Ui.Log());
+            Assert.DoesNotContain("\tv\t", Ui.Log());
+        }
+
+        [Fact]
+        public void DebugStateA4SimulatesTheFifthSignInWithoutWriting()
+        {
+            Ui.FreshState();
+            Ui.Run(() =>
+            {
+                ShellForm form = Ui.Open("--egg-debug", "--egg-debug-state=A4");
+                WebView2 page = Ui.Visible(form);
+                Assert.Contains("\"egg\":{\"count\":4,\"required\":5,\"unlocked\":false", Ui.Last(page, "state"));
+                Message message = new Message();
+                typeof(ShellForm).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(form, new object[] { message, Keys.Control | Keys.Shift | Keys.U });
+                Assert.Contains("\"egg\":{\"count\":5,\"required\":5,\"unlocked\":true", Ui.Last(page, "state"));
+                Assert.Equal("{\"type\":\"toast\",\"show\":true,\"justUnlocked\":true}", Ui.Last(page, "toast"));
+                Ui.Post(form, "egg-toast-dismiss");
+                form.Close();
+            });
+            Assert.False(File.Exists(EggConfig.StateFilePath));
         }
 
         [Fact]
