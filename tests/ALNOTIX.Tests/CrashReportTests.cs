@@ -21,6 +21,23 @@ namespace ALNOTIX.Tests
             return "http://127.0.0.1:" + port + "/api/diag";
         }
 
+        /// <summary>Raises a UI crash, presses send in the crash window and returns its status line.</summary>
+        private static string SendFromCrashWindow(string crash)
+        {
+            string status = null;
+            Ui.Run(() =>
+            {
+                Ui.Answer("CrashForm", f =>
+                {
+                    Ui.Click(f, "发送诊断信息");
+                    status = f.Controls.OfType<Label>().ElementAt(5).Text;
+                    f.Close();
+                });
+                CrashReport.Handle(new InvalidOperationException(crash), "ui", true);
+            });
+            return status;
+        }
+
         [Fact]
         public void ReportIsSentFromTheCrashWindowAndFromTheFallbackPrompt()
         {
@@ -29,17 +46,7 @@ namespace ALNOTIX.Tests
             Environment.SetEnvironmentVariable("ALNOTIX_DIAG_ENDPOINT", LocalEndpoint(out folder));
             try
             {
-                string status = null;
-                Ui.Run(() =>
-                {
-                    Ui.Answer("CrashForm", f =>
-                    {
-                        Ui.Click(f, "发送诊断信息");
-                        status = f.Controls.OfType<Label>().ElementAt(5).Text;
-                        f.Close();
-                    });
-                    CrashReport.Handle(new InvalidOperationException("boom in ui"), "ui", true);
-                });
+                string status = SendFromCrashWindow("boom in ui");
                 string[] stored = Directory.GetFiles(folder);
                 string report = File.ReadAllText(Assert.Single(stored));
                 Assert.Equal("已发送，编号 " + Path.GetFileNameWithoutExtension(stored[0]) + "。谢谢！", status);
@@ -69,17 +76,7 @@ namespace ALNOTIX.Tests
             Environment.SetEnvironmentVariable("ALNOTIX_DIAG_ENDPOINT", endpoint.Replace("/api/diag", "/closed"));
             try
             {
-                string status = null;
-                Ui.Run(() =>
-                {
-                    Ui.Answer("CrashForm", f =>
-                    {
-                        Ui.Click(f, "发送诊断信息");
-                        status = f.Controls.OfType<Label>().ElementAt(5).Text;
-                        f.Close();
-                    });
-                    CrashReport.Handle(new InvalidOperationException("boom"), "ui", true);
-                });
+                string status = SendFromCrashWindow("boom");
                 Assert.StartsWith("发送失败", status);
                 string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                 string saved = Directory.GetFiles(Directory.Exists(desktop) ? desktop : EggConfig.StateDirectory, "TLRAI诊断-*.txt").Single();

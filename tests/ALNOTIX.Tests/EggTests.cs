@@ -29,9 +29,12 @@ namespace ALNOTIX.Tests
                 + "\"unlocked\":true,\"unlockToastShown\":true,\"animationWatched\":" + (watched ? "true" : "false") + "}");
         }
 
-        private static WebView2 Overlay(ShellForm form)
+        private static WebView2 OpenOverlay(ShellForm form)
         {
-            return Ui.Views(form).Single(v => v.Name == "");
+            Ui.Post(form, "egg-open");
+            WebView2 overlay = Ui.Views(form).Single(v => v.Name == "");
+            Ui.Until(() => overlay.Visible && Ui.Loaded(overlay));
+            return overlay;
         }
 
         private static bool ShowsBellevio(WebView2 view)
@@ -123,9 +126,7 @@ namespace ALNOTIX.Tests
             Ui.Run(() =>
             {
                 ShellForm form = Ui.Open();
-                Ui.Post(form, "egg-open");
-                WebView2 overlay = Overlay(form);
-                Ui.Until(() => overlay.Visible && Ui.Loaded(overlay));
+                WebView2 overlay = OpenOverlay(form);
                 Assert.Equal("https://tlr-egg.local/" + EggConfig.AnimationFileName, overlay.Source.ToString());
                 Assert.Contains("AI全明星", Ui.Texts(form));
                 Ui.Until(() => !overlay.Visible, 6000);
@@ -144,9 +145,7 @@ namespace ALNOTIX.Tests
             Ui.Run(() =>
             {
                 ShellForm form = Ui.Open();
-                Ui.Post(form, "egg-open");
-                WebView2 overlay = Overlay(form);
-                Ui.Until(() => overlay.Visible && Ui.Loaded(overlay));
+                WebView2 overlay = OpenOverlay(form);
                 overlay.CoreWebView2.PostFromPage("ready");
                 overlay.CoreWebView2.PostFromPage("enter");
                 overlay.CoreWebView2.PostFromPage("enter");

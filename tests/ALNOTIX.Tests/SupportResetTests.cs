@@ -46,10 +46,13 @@ namespace ALNOTIX.Tests
                 Ui.Post(form, "login-clear");
                 Assert.NotEqual("", File.ReadAllText(CookieFile));
                 no.Stop();
+                Ui.Visible(form).CoreWebView2.RequestNewWindow("https://accounts.example/login");
+                Ui.Until(() => Application.OpenForms.OfType<PopupForm>().Any());
                 Ui.AnswerMessageBoxes(DialogResult.Yes);
                 Ui.Post(form, "login-clear");
                 Ui.Until(() => Ui.Log().Contains("login-data-cleared"));
                 Assert.Equal("", File.ReadAllText(CookieFile));
+                Assert.Empty(Application.OpenForms.OfType<PopupForm>());
                 form.Close();
             });
             Ui.Run(() =>
