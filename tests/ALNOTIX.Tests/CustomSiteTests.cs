@@ -14,15 +14,20 @@ namespace ALNOTIX.Tests
         {
             List<string> hints = new List<string>();
             int step = 0;
-            Ui.Answer("SiteAddForm", f =>
+            System.Windows.Forms.Timer timer = null;
+            timer = Ui.Answer("SiteAddForm", f =>
             {
-                if (step >= urls.Length) { f.Close(); return; }
                 TextBox[] boxes = f.Controls.OfType<TextBox>().ToArray();
                 if (boxes[0].Text != urls[step]) boxes[0].Text = urls[step];
                 boxes[1].Text = "Example";
                 Ui.Click(f, "确定");
-                hints.Add(f.IsDisposed || !f.Visible ? "accepted" : f.Controls.OfType<Label>().ElementAt(3).Text);
-                step++;
+                bool accepted = f.IsDisposed || !f.Visible;
+                hints.Add(accepted ? "accepted" : f.Controls.OfType<Label>().ElementAt(3).Text);
+                if (accepted || ++step == urls.Length)
+                {
+                    timer.Stop();
+                    f.Close();
+                }
             });
             Ui.Post(form, "site-add-request");
             return hints;
@@ -61,9 +66,12 @@ namespace ALNOTIX.Tests
         }
 
         [Fact]
-        public void AddDialogRefusesBadAndDuplicateAddressesAndWarnsOnHttp()
+        public void AddDialogRefusesBadAndDuplicateAddressesWarnsOnHttpAndStopsAtTen()
         {
             Ui.FreshState();
+            SiteStore store = new SiteStore(EggConfig.SitesFilePath);
+            string error;
+            for (int i = 0; i < 9; i++) store.Add(new CustomSiteData { Id = SiteUrlRules.NewId(), Name = "s" + i, Url = "https://s" + i + ".example/" }, out error);
             Ui.Run(() =>
             {
                 ShellForm form = Ui.Open();
@@ -75,6 +83,7 @@ namespace ALNOTIX.Tests
                 Assert.Equal("accepted", hints[4]);
                 Ui.Until(() => Ui.Visible(form).Name.StartsWith("custom:") && Ui.Loaded(Ui.Visible(form)));
                 Assert.Contains("不安全 — example.net", Ui.Texts(form));
+                Assert.Equal("自定义站点最多 10 个，请先删除一个。", AddThroughDialog(form, "https://eleventh.example/")[0]);
                 form.Close();
             });
         }
