@@ -13,7 +13,7 @@ using Microsoft.Web.WebView2.WinForms;
 namespace ALNOTIX.Tests
 {
     /// <summary>
-    /// Runs a test's UI on its own STA thread, starts ShellForm as Program does, speaks for the
+    /// Runs a test's UI on the one STA thread all tests share, starts ShellForm as Program does, speaks for the
     /// page through the WebView2 stand-in and answers the dialogs the program opens.
     /// </summary>
     internal static class Ui
@@ -82,7 +82,8 @@ namespace ALNOTIX.Tests
 
         internal static string Log()
         {
-            return File.Exists(EggConfig.ShellLogPath) ? File.ReadAllText(EggConfig.ShellLogPath) : "";
+            string log = File.Exists(EggConfig.ShellLogPath) ? File.ReadAllText(EggConfig.ShellLogPath) : "";
+            return log.Replace(EggConfig.HostOf(EggConfig.BellevioUrl), "<bellevio>");
         }
 
         internal static ShellForm Open(params string[] args)
