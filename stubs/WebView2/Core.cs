@@ -1,6 +1,7 @@
 // Stand-in for Microsoft.Web.WebView2.Core (the WebView2 runtime does not run on Mono).
 // It loads no page and runs no script. Navigation events, Source, a cookie jar kept as a plain
-// file in the user data folder, and virtual host mapping work for real.
+// file in the user data folder, favicons kept there as favicons/<host>.png, and virtual host
+// mapping work for real.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -214,6 +215,7 @@ namespace Microsoft.Web.WebView2.Core
     {
         private static long lastNavigationId;
         private readonly SynchronizationContext context;
+        private readonly CoreWebView2Environment environment;
         private readonly Dictionary<string, string> hostFolders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private ulong pendingNavigation;
         private ulong stoppedNavigation;
@@ -221,6 +223,7 @@ namespace Microsoft.Web.WebView2.Core
         internal CoreWebView2(CoreWebView2Environment environment)
         {
             context = SynchronizationContext.Current ?? new SynchronizationContext();
+            this.environment = environment;
             CookieManager = new CoreWebView2CookieManager(environment);
             Profile = new CoreWebView2Profile(environment);
         }
@@ -286,7 +289,8 @@ namespace Microsoft.Web.WebView2.Core
 
         public Task<Stream> GetFaviconAsync(CoreWebView2FaviconImageFormat format)
         {
-            return Task.FromResult<Stream>(new MemoryStream());
+            string file = Path.Combine(environment.UserDataFolder, "favicons", new Uri(Source).Host + ".png");
+            return Task.FromResult<Stream>(File.Exists(file) ? new MemoryStream(File.ReadAllBytes(file)) : new MemoryStream());
         }
 
         /// <summary>The page's side: what the page posts through window.chrome.webview.postMessage.</summary>

@@ -49,10 +49,14 @@ namespace ALNOTIX.Tests
             Ui.Run(() =>
             {
                 ShellForm form = Ui.Open();
+                Directory.CreateDirectory(Path.Combine(EggConfig.WebViewDataDirectory, "favicons"));
+                using (System.Drawing.Bitmap favicon = new System.Drawing.Bitmap(16, 16))
+                    favicon.Save(Path.Combine(EggConfig.WebViewDataDirectory, "favicons", "example.org.png"), System.Drawing.Imaging.ImageFormat.Png);
                 id = AddSite(form, "example.org/start");
+                Ui.Until(() => Ui.Last(Ui.Visible(form), "sites").Contains("\"icon\":\"data:image/png;base64,"));
                 Assert.Equal("https://example.org/start", Ui.Visible(form).Source.ToString());
                 Assert.Contains("🔒 example.org", Ui.Texts(form));
-                Assert.Contains("\"custom\":[{\"id\":\"" + id + "\",\"name\":\"Example\",\"url\":\"https://example.org/start\",\"icon\":\"\"}]", Ui.Last(Ui.Visible(form), "sites"));
+                Assert.Contains("\"custom\":[{\"id\":\"" + id + "\",\"name\":\"Example\",\"url\":\"https://example.org/start\",\"icon\":\"data:", Ui.Last(Ui.Visible(form), "sites"));
                 form.Close();
             });
             Assert.Contains("\"url\":\"https:\\/\\/example.org\\/start\"", File.ReadAllText(EggConfig.SitesFilePath));

@@ -13,8 +13,8 @@ using Microsoft.Web.WebView2.WinForms;
 namespace ALNOTIX.Tests
 {
     /// <summary>
-    /// Runs a test's UI on the one STA thread all tests share, starts ShellForm as Program does, speaks for the
-    /// page through the WebView2 stand-in and answers the dialogs the program opens.
+    /// Runs a test's UI on the one STA thread all tests share, starts ShellForm as Program does,
+    /// speaks for the page through the WebView2 stand-in and answers the dialogs the program opens.
     /// </summary>
     internal static class Ui
     {
