@@ -20,15 +20,12 @@ namespace Microsoft.Web.WebView2.Core
 
     public enum CoreWebView2HostResourceAccessKind
     {
-        Deny = 0,
-        Allow = 1,
         DenyCors = 2,
     }
 
     public enum CoreWebView2FaviconImageFormat
     {
         Png = 0,
-        Jpeg = 1,
     }
 
     public class CoreWebView2EnvironmentOptions
@@ -74,18 +71,16 @@ namespace Microsoft.Web.WebView2.Core
     /// <summary>One line a cookie in cookies.txt: domain, name, value, expiry ("session" or UTC ISO 8601), tab separated.</summary>
     public class CoreWebView2Cookie
     {
-        internal CoreWebView2Cookie(string domain, string name, string value, bool isSession, DateTime expires)
+        internal CoreWebView2Cookie(string domain, string name, bool isSession, DateTime expires)
         {
             Domain = domain;
             Name = name;
-            Value = value;
             IsSession = isSession;
             Expires = expires;
         }
 
         public string Domain { get; }
         public string Name { get; }
-        public string Value { get; }
         public bool IsSession { get; }
         public DateTime Expires { get; }
 
@@ -94,10 +89,10 @@ namespace Microsoft.Web.WebView2.Core
             string[] parts = line.Split('\t');
             if (parts.Length < 4 || parts[0].Trim().Length == 0 || parts[1].Length == 0) return null;
             string expiry = parts[3].Trim();
-            if (expiry == "session") return new CoreWebView2Cookie(parts[0].Trim(), parts[1], parts[2], true, DateTime.MinValue);
+            if (expiry == "session") return new CoreWebView2Cookie(parts[0].Trim(), parts[1], true, DateTime.MinValue);
             DateTime expires;
             if (!DateTime.TryParse(expiry, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out expires)) return null;
-            return new CoreWebView2Cookie(parts[0].Trim(), parts[1], parts[2], false, expires);
+            return new CoreWebView2Cookie(parts[0].Trim(), parts[1], false, expires);
         }
     }
 
