@@ -42,8 +42,8 @@ namespace DiagServer
             else
             {
                 string id = Guid.NewGuid().ToString("N").Substring(0, 12);
-                using (StreamReader reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
-                    File.WriteAllText(Path.Combine(folder, id + ".json"), reader.ReadToEnd(), Encoding.UTF8);
+                using (FileStream file = File.Create(Path.Combine(folder, id + ".json")))
+                    context.Request.InputStream.CopyTo(file);
                 Console.WriteLine("stored " + id);
                 reply = "{\"ok\":true,\"id\":\"" + id + "\"}";
             }

@@ -68,6 +68,25 @@ namespace ALNOTIX.Tests
         }
 
         [Fact]
+        public void OversizedReportIsRefusedBeforeSending()
+        {
+            Ui.FreshState();
+            string folder;
+            Environment.SetEnvironmentVariable("ALNOTIX_DIAG_ENDPOINT", LocalEndpoint(out folder));
+            try
+            {
+                string id, error;
+                Assert.False(CrashReport.TryUpload("{\"log\":\"" + new string('字', CrashReport.MaxUploadBytes / 3) + "\"}", out id, out error));
+                Assert.Equal("诊断内容过大", error);
+                Assert.Empty(Directory.GetFiles(folder));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ALNOTIX_DIAG_ENDPOINT", null);
+            }
+        }
+
+        [Fact]
         public void FailedSendSavesTheReportInstead()
         {
             Ui.FreshState();
