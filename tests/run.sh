@@ -1,9 +1,10 @@
 #!/bin/bash
-# Builds ALNOTIX and its tests, then runs the tests under Mono and Xvfb. The state folder
-# (XDG_DATA_HOME), the home folder and the registry are temporary copies.
+# Builds ALNOTIX, its tests and the user32 stand-in, then runs the tests under Mono and Xvfb.
+# The state folder (XDG_DATA_HOME), the home folder and the registry are temporary copies.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build tests/ALNOTIX.Tests -nologo -v q
+cc -shared -fPIC -o tests/ALNOTIX.Tests/bin/Debug/net48/libuser32.so stubs/user32/user32.c
 packages="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: *//')"
 scratch="$(mktemp -d)"
 trap 'rm -rf "$scratch"' EXIT

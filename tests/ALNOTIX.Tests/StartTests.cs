@@ -1,5 +1,7 @@
 using System;
+using System.Drawing;
 using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -20,6 +22,26 @@ namespace ALNOTIX.Tests
             Assert.Contains("init complete", Ui.Log());
             Assert.False(File.Exists(CrashReport.MarkerPath));
             Assert.False(ShellForm.RestartRequested);
+        }
+
+        [Fact]
+        public void TitleBarPressRaisesNothingAndAQuickSecondPressTogglesMaximize()
+        {
+            Ui.FreshState();
+            Ui.Run(() =>
+            {
+                ShellForm form = Ui.Open();
+                Control bar = (Control)typeof(ShellForm).GetField("titleBar", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                MethodInfo press = typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance);
+                PropertyInfo maximized = typeof(Form).GetProperty("MaximizedBounds", BindingFlags.NonPublic | BindingFlags.Instance);
+                maximized.SetValue(form, Rectangle.Empty);
+                press.Invoke(bar, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 300, 10, 0) });
+                Assert.Equal(Rectangle.Empty, maximized.GetValue(form));
+                press.Invoke(bar, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 300, 10, 0) });
+                Assert.Equal(Screen.FromControl(form).WorkingArea, maximized.GetValue(form));
+                form.Close();
+            });
+            Assert.DoesNotContain("crash:", Ui.Log());
         }
 
         [Fact]
