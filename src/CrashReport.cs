@@ -181,14 +181,16 @@ namespace ALNOTIX
         internal static void NotifyRecoveredIfNeeded()
         {
             if (!HasRecoveredCrash) return;
-            // The flag is cleared before the form is shown, so the recovered crash is offered only
-            // once per process, even if showing fails. BuildPayload therefore sees false here.
+            // The payload is built while the flag is still set, so it carries recovered=true. The
+            // flag is cleared before the form is shown, so the recovered crash is offered only
+            // once per process, even if showing fails.
+            string payload = BuildPayload(null, "previous-run");
             HasRecoveredCrash = false;
             try
             {
                 // Pending messages are pumped before the modal report window opens.
                 Application.DoEvents();
-                ShowForm(BuildPayload(null, "previous-run"), null, "previous-run");
+                ShowForm(payload, null, "previous-run");
             }
             catch
             {
@@ -502,9 +504,13 @@ namespace ALNOTIX
             string error;
             if (!TryUpload(json, out id, out error))
             {
-                // Upload failure falls back to a silent save. Neither the error nor the saved path
-                // is shown to the user.
-                try { SaveToDesktop(json); } catch { }
+                // Upload failure falls back to a save, and the user is told the error and where the
+                // report went.
+                string saved;
+                try { saved = "已保存：" + SaveToDesktop(json); }
+                catch (Exception saveEx) { saved = "保存失败：" + saveEx.Message; }
+                MessageBox.Show("发送失败" + (string.IsNullOrEmpty(error) ? "" : "：" + error) + Environment.NewLine + saved,
+                    AppInfo.Name, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
     }
@@ -681,8 +687,8 @@ namespace ALNOTIX
                               Environment.NewLine +
                               (saved.Length > 0 ? "已保存到桌面：" + Path.GetFileName(saved) + "，可以直接发给我们。" : "请检查网络后重试。");
             }
-            // Only Save is re-enabled. Send stays disabled after one attempt, whether it succeeded
-            // or failed.
+            // Send is re-enabled only after a failure, so the user can retry.
+            sendButton.Enabled = !ok;
             saveButton.Enabled = true;
         }
 

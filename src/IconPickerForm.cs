@@ -101,7 +101,9 @@ namespace ALNOTIX
                             // A Bitmap built from a stream depends on that stream, which closes
                             // when the using block ends. The copy keeps the preview independent of
                             // it.
+                            Image old = preview.Image;
                             preview.Image = new Bitmap(bmp);
+                            if (old != null) old.Dispose();
                         }
                     }
                 }
@@ -122,7 +124,9 @@ namespace ALNOTIX
         {
             selectedPath = null;
             ResetRequested = true;
+            Image old = preview.Image;
             preview.Image = null;
+            if (old != null) old.Dispose();
             info.Text = "将使用网站图标或首字母色块。";
         }
     }

@@ -140,6 +140,7 @@ namespace ALNOTIX
                 finally
                 {
                     if (pData != IntPtr.Zero) Marshal.FreeHGlobal(pData);
+                    Marshal.DestroyStructure(pFile, typeof(WINTRUST_FILE_INFO));
                     Marshal.FreeHGlobal(pFile);
                 }
 

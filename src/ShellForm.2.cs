@@ -1045,6 +1045,7 @@ namespace ALNOTIX
         /// This method is async void, and state can change across its awaits. After each await it
         /// checks again that the site still exists and is not blocked. A request for a site whose
         /// view is still being created awaits the existing task instead of creating a second view.
+        /// A failed creation is logged once, by the request that started it.
         /// </summary>
         async void SelectCustomSite(string id)
         {
@@ -1061,7 +1062,8 @@ namespace ALNOTIX
             Task pending;
             if (customViewTasks.TryGetValue(id, out pending))
             {
-                await pending;
+                try { await pending; }
+                catch { return; }
                 if (siteStore.Find(id) == null || IsSiteBlocked(id)) return;
                 SetActive("custom:" + id);
                 return;
@@ -1075,6 +1077,7 @@ namespace ALNOTIX
                 if (siteStore.Find(id) == null || IsSiteBlocked(id)) return;
                 SetActive("custom:" + id);
             }
+            catch (Exception ex) { Log("custom view init failed: " + ex.Message); }
             finally
             {
                 // Removing the task in finally lets a later request retry after a failed creation.
