@@ -126,7 +126,7 @@ namespace ALNOTIX
                 using (Pen pen = new Pen(Color.FromArgb(229, 231, 235))) e.Graphics.DrawLine(pen, 0, titleBar.Height - 1, titleBar.Width, titleBar.Height - 1);
             };
             titleBar.MouseDown += TitleBarMouseDown;
-            titleBar.DoubleClick += (object param0, EventArgs param1) => ToggleMaximize();
+            titleBar.DoubleClick += (object sender, EventArgs e) => ToggleMaximize();
 
             titleDomain = new Label();
             titleDomain.AutoSize = false;
@@ -136,7 +136,7 @@ namespace ALNOTIX
             titleDomain.ForeColor = Color.FromArgb(32, 33, 36);
             titleDomain.Text = "";
             titleDomain.MouseDown += TitleBarMouseDown;
-            titleDomain.DoubleClick += (object param0, EventArgs param1) => ToggleMaximize();
+            titleDomain.DoubleClick += (object sender, EventArgs e) => ToggleMaximize();
             titleBar.Controls.Add(titleDomain);
 
             titleLogo = new PictureBox();
@@ -158,7 +158,7 @@ namespace ALNOTIX
             }
             catch { }
             titleLogo.MouseDown += TitleBarMouseDown;
-            titleLogo.DoubleClick += (object param0, EventArgs param1) => ToggleMaximize();
+            titleLogo.DoubleClick += (object sender, EventArgs e) => ToggleMaximize();
             titleBar.Controls.Add(titleLogo);
 
             titleApp = new Label();
@@ -169,22 +169,22 @@ namespace ALNOTIX
             titleApp.ForeColor = Color.FromArgb(95, 99, 104);
             titleApp.BackColor = Color.Transparent;
             titleApp.MouseDown += TitleBarMouseDown;
-            titleApp.DoubleClick += (object param0, EventArgs param1) => ToggleMaximize();
+            titleApp.DoubleClick += (object sender, EventArgs e) => ToggleMaximize();
             titleBar.Controls.Add(titleApp);
 
             titleHelp = MakeTitleButton("\uE8BD");
             titleHelp.Font = UiFont.Make("Segoe MDL2 Assets", 10.0f, FontStyle.Regular);
             titleHelp.AccessibleName = "在线客服";
-            titleHelp.Click += (object param0, EventArgs param1) => OpenSupportWindow();
+            titleHelp.Click += (object sender, EventArgs e) => OpenSupportWindow();
             titleBar.Controls.Add(titleHelp);
             titleMin = MakeTitleButton("—");
             titleMax = MakeTitleButton("□");
             titleClose = MakeTitleButton("✕");
-            titleMin.Click += (object param0, EventArgs param1) => WindowState = FormWindowState.Minimized;
-            titleMax.Click += (object param0, EventArgs param1) => ToggleMaximize();
-            titleClose.Click += (object param0, EventArgs param1) => Close();
-            titleClose.MouseEnter += (object param0, EventArgs param1) => { titleClose.BackColor = Color.FromArgb(232, 17, 35); titleClose.ForeColor = Color.White; };
-            titleClose.MouseLeave += (object param0, EventArgs param1) => { titleClose.BackColor = Color.FromArgb(248, 249, 250); titleClose.ForeColor = Color.FromArgb(60, 64, 67); };
+            titleMin.Click += (object sender, EventArgs e) => WindowState = FormWindowState.Minimized;
+            titleMax.Click += (object sender, EventArgs e) => ToggleMaximize();
+            titleClose.Click += (object sender, EventArgs e) => Close();
+            titleClose.MouseEnter += (object sender, EventArgs e) => { titleClose.BackColor = Color.FromArgb(232, 17, 35); titleClose.ForeColor = Color.White; };
+            titleClose.MouseLeave += (object sender, EventArgs e) => { titleClose.BackColor = Color.FromArgb(248, 249, 250); titleClose.ForeColor = Color.FromArgb(60, 64, 67); };
             titleBar.Controls.Add(titleMin);
             titleBar.Controls.Add(titleMax);
             titleBar.Controls.Add(titleClose);
@@ -193,7 +193,7 @@ namespace ALNOTIX
             titleTip.SetToolTip(titleMin, "最小化");
             titleTip.SetToolTip(titleMax, "最大化");
             titleTip.SetToolTip(titleClose, "关闭");
-            titleBar.Resize += (object param0, EventArgs param1) => LayoutTitleBar();
+            titleBar.Resize += (object sender, EventArgs e) => LayoutTitleBar();
             Controls.Add(titleBar);
             LayoutTitleBar();
 
@@ -228,23 +228,23 @@ namespace ALNOTIX
             allstar.DefaultBackgroundColor = Color.Black;
             surface.Controls.Add(allstar);
 
-            surface.Resize += (object param0, EventArgs param1) => LayoutViews();
+            surface.Resize += (object sender, EventArgs e) => LayoutViews();
             injectTimer.Interval = 15000;
-            injectTimer.Tick += (object param0, EventArgs param1) => InjectAllDrawers();
+            injectTimer.Tick += (object sender, EventArgs e) => InjectAllDrawers();
             toastTimer.Interval = 4000;
-            toastTimer.Tick += (object param0, EventArgs param1) =>
+            toastTimer.Tick += (object sender, EventArgs e) =>
             {
                 toastTimer.Stop();
                 if (toastShouldShow) StopUnlockToast(true);
             };
             allstarTimer.Interval = 3000;
-            allstarTimer.Tick += (object param0, EventArgs param1) =>
+            allstarTimer.Tick += (object sender, EventArgs e) =>
             {
                 allstarTimer.Stop();
                 if (allstarPlaying && !allstarReady) FailAnimation("ready timeout");
             };
             enterTimer.Interval = 4000;
-            enterTimer.Tick += (object param0, EventArgs param1) =>
+            enterTimer.Tick += (object sender, EventArgs e) =>
             {
                 enterTimer.Stop();
                 if (enterPending)
@@ -253,7 +253,7 @@ namespace ALNOTIX
                     HideAllstar();
                 }
             };
-            FormClosed += (object param0, FormClosedEventArgs param1) =>
+            FormClosed += (object sender, FormClosedEventArgs e) =>
             {
                 injectTimer.Stop();
                 toastTimer.Stop();
@@ -261,8 +261,8 @@ namespace ALNOTIX
                 enterTimer.Stop();
                 UnregisterReplayHotkey();
             };
-            Shown += async (object param0, EventArgs param1) => await InitAsync();
-            Shown += (object param0, EventArgs param1) =>
+            Shown += async (object sender, EventArgs e) => await InitAsync();
+            Shown += (object sender, EventArgs e) =>
             {
                 if (UpdateService.StartupSyncDone)
                 {
@@ -347,8 +347,8 @@ namespace ALNOTIX
             b.ForeColor = Color.FromArgb(60, 64, 67);
             b.Font = titleFont;
             b.TabStop = false;
-            b.MouseEnter += (object param0, EventArgs param1) => b.BackColor = Color.FromArgb(232, 234, 237);
-            b.MouseLeave += (object param0, EventArgs param1) => b.BackColor = Color.FromArgb(248, 249, 250);
+            b.MouseEnter += (object sender, EventArgs e) => b.BackColor = Color.FromArgb(232, 234, 237);
+            b.MouseLeave += (object sender, EventArgs e) => b.BackColor = Color.FromArgb(248, 249, 250);
             return b;
         }
 
