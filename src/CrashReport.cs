@@ -524,7 +524,7 @@ namespace ALNOTIX
         readonly Button closeButton;
         readonly float scale = 1f;
 
-        int S(int value)
+        int Scaled(int value)
         {
             return (int)Math.Round(value * scale);
         }
@@ -533,8 +533,8 @@ namespace ALNOTIX
         {
             this.json = json;
             Text = AppInfo.Name;
-            // Automatic scaling is off because every size goes through S(). At 144 DPI the scale
-            // is 1.5, so S(520) gives 780.
+            // Automatic scaling is off because every size goes through Scaled(). At 144 DPI the scale
+            // is 1.5, so Scaled(520) gives 780.
             this.AutoScaleMode = AutoScaleMode.None;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterScreen;
@@ -552,7 +552,7 @@ namespace ALNOTIX
             catch
             {
             }
-            ClientSize = new Size(S(520), S(392));
+            ClientSize = new Size(Scaled(520), Scaled(392));
             BackColor = Color.White;
 
             Label icon = new Label();
@@ -562,7 +562,7 @@ namespace ALNOTIX
             icon.Font = UiFont.Make("Segoe UI", 18, FontStyle.Bold);
             icon.ForeColor = Color.White;
             icon.BackColor = Color.FromArgb(217, 48, 37);
-            icon.SetBounds(S(24), S(26), S(28), S(28));
+            icon.SetBounds(Scaled(24), Scaled(26), Scaled(28), Scaled(28));
             Controls.Add(icon);
 
             Label title = new Label();
@@ -570,14 +570,14 @@ namespace ALNOTIX
             title.AutoSize = false;
             title.Font = UiFont.Make("Microsoft YaHei UI", 12, FontStyle.Bold);
             title.ForeColor = Color.FromArgb(32, 33, 36);
-            title.SetBounds(S(64), S(22), S(430), S(32));
+            title.SetBounds(Scaled(64), Scaled(22), Scaled(430), Scaled(32));
             Controls.Add(title);
 
             Label note = new Label();
             note.AutoSize = false;
             note.Font = UiFont.Make("Microsoft YaHei UI", 9.5f);
             note.ForeColor = Color.FromArgb(60, 64, 67);
-            note.SetBounds(S(24), S(70), S(472), S(52));
+            note.SetBounds(Scaled(24), Scaled(70), Scaled(472), Scaled(52));
             note.Text = "程序刚刚出错了，已经记录下现场。" + Environment.NewLine + "把诊断信息发给我们，可以帮助我们尽快定位原因。";
             Controls.Add(note);
 
@@ -585,7 +585,7 @@ namespace ALNOTIX
             reason.AutoSize = false;
             reason.Font = UiFont.Make("Microsoft YaHei UI", 8.5f);
             reason.ForeColor = Color.FromArgb(154, 160, 166);
-            reason.SetBounds(S(24), S(126), S(472), S(22));
+            reason.SetBounds(Scaled(24), Scaled(126), Scaled(472), Scaled(22));
             string detail;
             if (stage == "previous-run")
             {
@@ -604,7 +604,7 @@ namespace ALNOTIX
             help.AutoSize = false;
             help.Font = UiFont.Make("Microsoft YaHei UI", 8.5f);
             help.ForeColor = Color.FromArgb(128, 134, 139);
-            help.SetBounds(S(24), S(154), S(472), S(86));
+            help.SetBounds(Scaled(24), Scaled(154), Scaled(472), Scaled(86));
             help.Text = "只发送：程序版本、系统版本、WebView2 版本、错误详情、最近的运行日志（网址已脱敏）。" + Environment.NewLine +
                         "不含账号、密码、对话内容。发送自愿，也可以只保存到桌面。";
             Controls.Add(help);
@@ -613,7 +613,7 @@ namespace ALNOTIX
             status.AutoSize = false;
             status.Font = UiFont.Make("Microsoft YaHei UI", 9f);
             status.ForeColor = Color.FromArgb(52, 101, 164);
-            status.SetBounds(S(24), S(246), S(472), S(56));
+            status.SetBounds(Scaled(24), Scaled(246), Scaled(472), Scaled(56));
             status.Text = "";
             Controls.Add(status);
 
@@ -621,7 +621,7 @@ namespace ALNOTIX
             sendButton.Text = "发送诊断信息";
             sendButton.Font = UiFont.Make("Microsoft YaHei UI", 9.5f);
             sendButton.FlatStyle = FlatStyle.System;
-            sendButton.SetBounds(S(24), S(320), S(180), S(38));
+            sendButton.SetBounds(Scaled(24), Scaled(320), Scaled(180), Scaled(38));
             sendButton.Click += delegate { DoSend(); };
             Controls.Add(sendButton);
 
@@ -629,7 +629,7 @@ namespace ALNOTIX
             saveButton.Text = "仅保存到桌面";
             saveButton.Font = UiFont.Make("Microsoft YaHei UI", 9.5f);
             saveButton.FlatStyle = FlatStyle.System;
-            saveButton.SetBounds(S(216), S(320), S(160), S(38));
+            saveButton.SetBounds(Scaled(216), Scaled(320), Scaled(160), Scaled(38));
             saveButton.Click += delegate { DoSave(); };
             Controls.Add(saveButton);
 
@@ -637,7 +637,7 @@ namespace ALNOTIX
             closeButton.Text = "关闭";
             closeButton.Font = UiFont.Make("Microsoft YaHei UI", 9.5f);
             closeButton.FlatStyle = FlatStyle.System;
-            closeButton.SetBounds(S(432), S(320), S(64), S(38));
+            closeButton.SetBounds(Scaled(432), Scaled(320), Scaled(64), Scaled(38));
             closeButton.Click += delegate { Close(); };
             Controls.Add(closeButton);
 

@@ -82,9 +82,9 @@ namespace ALNOTIX
                 if (ofd.ShowDialog(this) != DialogResult.OK) return;
                 try
                 {
-                    var info0 = new FileInfo(ofd.FileName);
+                    var fileInfo = new FileInfo(ofd.FileName);
                     // Size is checked before any decoding, so files over 5 MB are never read.
-                    if (info0.Length > 5 * 1024 * 1024) { MessageBox.Show(this, "图片不能超过 5 MB。", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+                    if (fileInfo.Length > 5 * 1024 * 1024) { MessageBox.Show(this, "图片不能超过 5 MB。", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
                     using (FileStream fs = new FileStream(ofd.FileName, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
                         // Decodes without validating image data, enough to read the dimensions

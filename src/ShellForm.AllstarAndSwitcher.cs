@@ -100,7 +100,7 @@ namespace ALNOTIX
         /// Hides the overlay after 250 ms. The form may close during the wait, so it is checked for
         /// disposal first.
         /// </summary>
-        private async void HideAllstarAfter3s()
+        private async void HideAllstarAfterReveal()
         {
             try
             {

@@ -214,7 +214,7 @@ internal sealed partial class ShellForm : Form
                 StringComparison.OrdinalIgnoreCase);
         // enterPending is read before the tlr branch, so both paths see the same value. On a
         // failed tlr open, the early return hides the overlay instead of calling
-        // HideAllstarAfter3s.
+        // HideAllstarAfterReveal.
         bool blackHoleEnter = enterPending;
         if (pendingBellevioOpen)
         {
@@ -239,7 +239,7 @@ internal sealed partial class ShellForm : Form
             enterPending = false;
             enterTimer.Stop();
             ShowGenericBehindOverlay();
-            HideAllstarAfter3s();
+            HideAllstarAfterReveal();
         }
     }
 

@@ -785,18 +785,18 @@ namespace ALNOTIX
             if (siteStore == null) return;
             CustomSiteData site = siteStore.Find(id);
             if (site == null) return;
-            using (IconPickerForm hostForm = new IconPickerForm())
+            using (IconPickerForm picker = new IconPickerForm())
             {
-                if (hostForm.ShowDialog(this) != DialogResult.OK) return;
-                if (hostForm.ResetRequested)
+                if (picker.ShowDialog(this) != DialogResult.OK) return;
+                if (picker.ResetRequested)
                 {
                     DeleteCustomIcon(id);
                     Log("custom-site-icon-reset");
                 }
-                else if (!string.IsNullOrEmpty(hostForm.SelectedPath))
+                else if (!string.IsNullOrEmpty(picker.SelectedPath))
                 {
                     string err;
-                    if (!SaveCustomIcon(id, hostForm.SelectedPath, out err))
+                    if (!SaveCustomIcon(id, picker.SelectedPath, out err))
                     {
                         MessageBox.Show(this, err, AppInfo.Name, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         return;

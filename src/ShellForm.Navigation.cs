@@ -47,8 +47,8 @@ namespace ALNOTIX
                         buffer.Position = 0L;
                         using (Bitmap bitmap = new Bitmap(buffer))
                         {
-                            string mime;
-                            byte[] png = ResizePng(bitmap, out mime);
+                            string error;
+                            byte[] png = ResizePng(bitmap, out error);
                             // The re-encoded PNG gets the same 256 KiB cap before it becomes a
                             // data URI.
                             if (png == null || png.Length <= 0 || png.Length > 262144)

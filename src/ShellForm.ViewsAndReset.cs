@@ -198,8 +198,8 @@ namespace ALNOTIX
                 {
                     // For example, a start 1,234.6 ms ago logs nav_ms=1234, because the int cast
                     // truncates.
-                    var ms0 = (int)(DateTime.UtcNow - started).TotalMilliseconds;
-                    Log("[perf] custom nav_ms=" + ms0);
+                    var ms = (int)(DateTime.UtcNow - started).TotalMilliseconds;
+                    Log("[perf] custom nav_ms=" + ms);
                 }
                 // The favicon is fetched only after a successful load, but the switcher is
                 // injected after every completion.

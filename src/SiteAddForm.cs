@@ -80,9 +80,9 @@ namespace ALNOTIX
             Font = UiFont.Make("Microsoft YaHei UI", 9f);
             BackColor = Color.White;
 
-            var label1 = new Label { Text = "网址" };
-            label1.SetBounds(18, 20, 50, 22);
-            Controls.Add(label1);
+            var urlLabel = new Label { Text = "网址" };
+            urlLabel.SetBounds(18, 20, 50, 22);
+            Controls.Add(urlLabel);
 
             urlBox = new TextBox();
             urlBox.SetBounds(72, 18, 370, 24);
@@ -97,9 +97,9 @@ namespace ALNOTIX
             };
             Controls.Add(urlBox);
 
-            var label2 = new Label { Text = "名称" };
-            label2.SetBounds(18, 56, 50, 22);
-            Controls.Add(label2);
+            var nameLabel = new Label { Text = "名称" };
+            nameLabel.SetBounds(18, 56, 50, 22);
+            Controls.Add(nameLabel);
 
             nameBox = new TextBox();
             nameBox.SetBounds(72, 54, 370, 24);

@@ -263,12 +263,12 @@ namespace ALNOTIX
             ids.Sort(StringComparer.Ordinal);
             return string.Join("|", new[]
             {
-                N(p.Schema), N(p.Latest), N(p.MinSupported), N(p.ForceAfter), N(p.PublishedAt),
-                N(p.DownloadPage), N(p.ForceReason), string.Join(",", ids.ToArray())
+                OrEmpty(p.Schema), OrEmpty(p.Latest), OrEmpty(p.MinSupported), OrEmpty(p.ForceAfter), OrEmpty(p.PublishedAt),
+                OrEmpty(p.DownloadPage), OrEmpty(p.ForceReason), string.Join(",", ids.ToArray())
             });
         }
 
-        private static string N(string value)
+        private static string OrEmpty(string value)
         {
             return value ?? "";
         }
