@@ -209,7 +209,7 @@ namespace ALNOTIX
             doc.Append(",\"id\":\"").Append(id).Append("\"");
             doc.Append(",\"stage\":\"").Append(Escape(stage)).Append("\"");
             doc.Append(",\"build\":\"").Append(Escape(BuildTag)).Append("\"");
-            doc.Append(",\"version\":\"").Append(Escape("1.0.0")).Append("\"");
+            doc.Append(",\"version\":\"").Append(Escape(EggConfig.AppVersion)).Append("\"");
             doc.Append(",\"time\":\"").Append(DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture)).Append("\"");
             doc.Append(",\"os\":\"").Append(Escape(OsName())).Append("\"");
             doc.Append(",\"clr\":\"").Append(Escape(Environment.Version.ToString())).Append("\"");
@@ -436,7 +436,7 @@ namespace ALNOTIX
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ActiveEndpoint);
                 request.Method = "POST";
                 request.ContentType = "application/json; charset=utf-8";
-                request.UserAgent = "ALNOTIX/1.0.0 (" + BuildTag + ")";
+                request.UserAgent = AppInfo.Name + "/" + EggConfig.AppVersion + " (" + BuildTag + ")";
                 request.Timeout = 15000;
                 request.ReadWriteTimeout = 15000;
                 // Turning off Expect: 100-continue sends the body straight away instead of waiting

@@ -246,7 +246,7 @@ namespace ALNOTIX
                 // Allows 60 s for the response and 60 s for each read.
                 request.Timeout = 60000;
                 request.ReadWriteTimeout = 60000;
-                request.UserAgent = "ALNOTIX/1.0.0";
+                request.UserAgent = AppInfo.Name + "/" + EggConfig.AppVersion;
                 using (System.Net.HttpWebResponse response = (System.Net.HttpWebResponse)request.GetResponse())
                 using (System.IO.Stream responseStream = response.GetResponseStream())
                 using (System.IO.FileStream file = System.IO.File.Create(path))

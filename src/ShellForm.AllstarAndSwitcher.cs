@@ -154,8 +154,7 @@ namespace ALNOTIX
                     await view.CoreWebView2.ExecuteScriptAsync(assets);
                     logoVersionByView[view] = logoAssetVersion;
                 }
-                string jsVersionAssign = "window.__shellAppVersion=" + JsString("1.0.0") + ";";
-                await view.CoreWebView2.ExecuteScriptAsync(jsVersionAssign);
+                await view.CoreWebView2.ExecuteScriptAsync("window.__shellAppVersion=" + JsString(EggConfig.AppVersion) + ";");
                 string uiPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bellevio-drawer-ui.js");
                 if (!File.Exists(uiPath))
                 {

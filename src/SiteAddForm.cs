@@ -191,10 +191,10 @@ namespace ALNOTIX
             }
             List<CustomSiteData> customs = store.CustomSnapshot();
             // Counted from a fresh snapshot, so sites added after the dialog opened are included.
-            if (customs.Count >= 10)
+            if (customs.Count >= SiteStore.MaxCustom)
             {
                 hint.ForeColor = Color.FromArgb(180, 40, 40);
-                hint.Text = "自定义站点最多 " + 10 + " 个，请先删除一个。";
+                hint.Text = "自定义站点最多 " + SiteStore.MaxCustom + " 个，请先删除一个。";
                 return;
             }
             // The key comes from the normalized URL, so spelling differences of the same address

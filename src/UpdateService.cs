@@ -232,7 +232,7 @@ namespace ALNOTIX
                 request.Timeout = timeoutMs;
                 request.ReadWriteTimeout = timeoutMs;
                 request.AllowAutoRedirect = true;
-                request.UserAgent = "ALNOTIX/1.0.0";
+                request.UserAgent = AppInfo.Name + "/" + EggConfig.AppVersion;
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 using (Stream body = response.GetResponseStream())
                 using (StreamReader reader = new StreamReader(body, Encoding.UTF8))
@@ -367,9 +367,7 @@ namespace ALNOTIX
             DownloadPage = p.DownloadPage;
             ForceReason = p.ForceReason;
             ForceActive = ComputeForce(p);
-            // The current version is fixed at "1.0.0" here and in ComputeForce, and must agree
-            // with the UserAgent string.
-            NewerVersion = IsNewer(p.Latest, "1.0.0") ? p.Latest : null;
+            NewerVersion = IsNewer(p.Latest, EggConfig.AppVersion) ? p.Latest : null;
             // There is no reminder while the force dialog applies, or for a version already
             // reminded. With RemindedVersion "1.2.0", Latest "1.2.0" gives false and "1.2.1" gives
             // true.
@@ -418,14 +416,15 @@ namespace ALNOTIX
 
         /// <summary>
         /// Forcing needs all three conditions: a parsable ForceAfter, the current UTC time at or
-        /// past it, and MinSupported above 1.0.0. MinSupported "1.0.0" never forces; "1.0.1" does.
+        /// past it, and MinSupported above AppVersion. At 1.0.0, MinSupported "1.0.0" never forces;
+        /// "1.0.1" does.
         /// </summary>
         private static bool ComputeForce(UpdatePayload p)
         {
             DateTime after;
             if (!TryParseTime(p.ForceAfter, out after)) return false;
             if (DateTime.UtcNow < after) return false;
-            return IsNewer(p.MinSupported, "1.0.0");
+            return IsNewer(p.MinSupported, EggConfig.AppVersion);
         }
 
         private static bool TryParseTime(string value, out DateTime when)
