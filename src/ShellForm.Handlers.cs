@@ -240,9 +240,8 @@ namespace ALNOTIX
                     // Each site gets at most 30 seconds. The delay task is simply abandoned when
                     // the load finishes first.
                     Task winner = await Task.WhenAny(finished.Task, Task.Delay(30000));
-                    double ms = (DateTime.UtcNow - started).TotalMilliseconds;
                     // The elapsed time is truncated, not rounded: 1234.9 ms is logged as 1234.
-                    int elapsedMs = (int)ms;
+                    int elapsedMs = (int)(DateTime.UtcNow - started).TotalMilliseconds;
                     if (!ReferenceEquals(winner, finished.Task))
                     {
                         // Stop the hung load before moving on, then pause half a second so the

@@ -15,7 +15,7 @@ namespace ALNOTIX
         {
             // Runs once per view. A later call finds CoreWebView2 set and returns, so handlers are
             // never attached twice.
-            if (view!.CoreWebView2 is null)
+            if (view.CoreWebView2 is null)
             {
                 await view.EnsureCoreWebView2Async(environment);
                 BrowserSetup.Configure(view, OpenPopup);
@@ -55,7 +55,7 @@ namespace ALNOTIX
             }
         }
 
-        private async void ClearLoginDataMenu_Click(object? sender, EventArgs e)
+        private async void ClearLoginDataMenu_Click(object sender, EventArgs e)
         {
             // Shared with the reset menu. While either prompt is open, both handlers return at
             // once, so two destructive flows cannot overlap. The finally below clears the flag on
@@ -94,7 +94,7 @@ namespace ALNOTIX
             finally { destructivePromptOpen = false; }
         }
 
-        private async void ResetMenu_Click(object? sender, EventArgs e)
+        private async void ResetMenu_Click(object sender, EventArgs e)
         {
             // Same guard as the login-clear menu. The flag is cleared in the outer finally,
             // including on the early returns.

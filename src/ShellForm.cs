@@ -305,8 +305,7 @@ namespace ALNOTIX
 
         private void RefreshUnlockCount()
         {
-            Func<string, bool> h = siteStore == null ? (Func<string, bool>)null : siteStore.IsHidden;
-            EggConfig.ActiveUnlockCount = EggConfig.UnlockThreshold(h);
+            EggConfig.ActiveUnlockCount = EggConfig.UnlockThreshold(siteStore == null ? null : siteStore.IsHidden);
         }
 
         private bool IsSiteBlocked(string id)

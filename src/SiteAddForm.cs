@@ -151,8 +151,7 @@ namespace ALNOTIX
                 keys.Add(SiteUrlRules.KeyOf(kv.Value));
             }
             List<CustomSiteData> customs = store.CustomSnapshot();
-            int i;
-            for (i = 0; i < customs.Count; i++)
+            for (int i = 0; i < customs.Count; i++)
             {
                 keys.Add(SiteUrlRules.KeyOf(customs[i].Url));
             }
